@@ -221,7 +221,7 @@ namespace GarviRio
                     baseAddress = baseAddress + "/";
 
                 string dcNamespace = "\"http://xsd.belmevel.com/GarviRio\"";
-                tempXML = tempXML.Insert(tempXML.LastIndexOf(dcNamespace) + dcNamespace.Length, string.Format(" BaseAddress=\"{0}\"", baseAddress));
+                tempXML = tempXML.Insert(tempXML.IndexOf(dcNamespace) + dcNamespace.Length, string.Format(" BaseAddress=\"{0}\"", baseAddress));
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
                 Byte[] byteArray = encoding.GetBytes(tempXML);
                 sb = null;
@@ -292,7 +292,7 @@ namespace GarviRio
                     baseAddress = baseAddress + "/";
 
                 string dcNamespace = "\"http://xsd.belmevel.com/GarviRio\"";
-                tempXML = tempXML.Insert(tempXML.LastIndexOf(dcNamespace) + dcNamespace.Length, string.Format(" BaseAddress=\"{0}\"", baseAddress));
+                tempXML = tempXML.Insert(tempXML.IndexOf(dcNamespace) + dcNamespace.Length, string.Format(" BaseAddress=\"{0}\"", baseAddress));
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
                 Byte[] byteArray = encoding.GetBytes(tempXML);
                 Stream stream = new MemoryStream(byteArray);
