@@ -182,6 +182,7 @@ namespace GarviRio
 
     [TypeConverter(typeof(BELMEVELOutputConverter))]
     [DataContract(Name = "BELMEVELOutput", Namespace = "http://xsd.belmevel.com/GarviRio")]
+    [KnownType(typeof(BELMEVELListOutput))]
     public class BELMEVELOutput
     {
         /// <summary>
@@ -542,11 +543,17 @@ namespace GarviRio
             }
         }
 
+        private void OpenChannel()
+        {
+            if (((ICommunicationObject)ClientChannel).State == CommunicationState.Created)
+                ((ICommunicationObject)ClientChannel).Open();
+        }
+
         public void TestConnection()
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 ClientChannel.GetVersion();
             }
             catch (Exception ex)
@@ -559,7 +566,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetVersion();
             }
             catch (Exception ex)
@@ -572,7 +579,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.SendMessage(ServerInstance, WorkflowName, OperationName, InputXml, CompanyCode, ContractName, WaitReply);
             }
             catch (Exception ex)
@@ -598,7 +605,7 @@ namespace GarviRio
                 Variables.Append("</Variables>");
 
                 BELMEVELOutput result;
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 result = ClientChannel.SendMessage(ServerInstance, WorkflowName, OperationName, Variables.ToString(), CompanyCode, ContractName, WaitReply.ToString());
                 
                 return result;
@@ -613,7 +620,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetAvailableInstances();
             }
             catch (Exception ex)
@@ -626,7 +633,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetRestBaseAddress();
             }
             catch (Exception ex)
@@ -639,7 +646,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetWorkflowsOperations(ServerInstance, CompanyCode);
             }
             catch (Exception ex)
@@ -652,7 +659,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetAllWorkflows(ServerInstance, CompanyCode);
             }
             catch (Exception ex)
@@ -665,7 +672,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetWorkflowOperations(ServerInstance, WorkflowName, CompanyCode);
             }
             catch (Exception ex)
@@ -678,7 +685,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetWorkflowOperationParameters(ServerInstance, WorkflowName, OperationName, CompanyCode);
             }
             catch (Exception ex)
@@ -691,7 +698,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetCurrentState(ServerInstance, WorkflowName, KeyId, CompanyCode);
             }
             catch (Exception ex)
@@ -704,7 +711,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return GetStringFromStream(ClientChannel.CurrentActivity(ServerInstance, WorkflowName, KeyId, CompanyCode));
             }
             catch (Exception ex)
@@ -717,7 +724,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return GetStringFromStream(ClientChannel.CurrentActivityStatus(ServerInstance, WorkflowName, KeyId, CompanyCode));
             }
             catch (Exception ex)
@@ -730,7 +737,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return GetStringFromStream(ClientChannel.GetWorkflowVariable(ServerInstance, WorkflowName, KeyId, VariableName, CompanyCode));
             }
             catch (Exception ex)
@@ -743,7 +750,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return GetStringFromStream(ClientChannel.GetWorkflowTrackingXml(ServerInstance, WorkflowName, KeyId, CompanyCode));
             }
             catch (Exception ex)
@@ -756,7 +763,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 bool result = false;
                 Boolean.TryParse(GetStringFromStream(ClientChannel.CanCallOperation(ServerInstance, WorkflowName, OperationName, CompanyCode, ENetGuid, Operator, RoleId, Secured.ToString())), out result);
 
@@ -772,7 +779,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetWorkflowInstanceInCurrentActivity(ServerInstance, CompanyCode, WorkflowName, CurrentActivity, Status);
             }
             catch (Exception ex)
@@ -785,7 +792,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetLatestTrackingDetailVariables(ServerInstance, CompanyCode, WorkflowName, KeyId);
             }
             catch (Exception ex)
@@ -798,7 +805,7 @@ namespace GarviRio
         {
             try
             {
-                ((ICommunicationObject)ClientChannel).Open();
+                OpenChannel();
                 return ClientChannel.GetWorkflowInstancesXml(ServerInstance, WorkflowName, CompanyCode, Filter, VariablesIncluded);
             }
             catch (Exception ex)
