@@ -73,12 +73,12 @@ namespace WorkflowServiceStandIn
             return new MemoryStream(Encoding.UTF8.GetBytes(Value ?? string.Empty));
         }
 
-        private static XElement ToXml(WorkflowInstance Instance, bool VariablesIncluded)
+        private static XElement ToXml(WorkflowInstance Entry, bool VariablesIncluded)
         {
-            XElement element = new XElement("Instance", new XAttribute("Id", Instance.Id), new XAttribute("KeyId", Instance.KeyId),
-                new XAttribute("WorkflowName", Instance.WorkflowName), new XAttribute("CurrentActivity", Instance.CurrentActivity), new XAttribute("Status", Instance.Status));
+            XElement element = new XElement("Instance", new XAttribute("Id", Entry.Id), new XAttribute("KeyId", Entry.KeyId),
+                new XAttribute("WorkflowName", Entry.WorkflowName), new XAttribute("CurrentActivity", Entry.CurrentActivity), new XAttribute("Status", Entry.Status));
             if (VariablesIncluded)
-                element.Add(new XElement("Variables", Instance.Variables.Select(v => new XElement("Variable", new XAttribute("Name", v.Key), v.Value))));
+                element.Add(new XElement("Variables", Entry.Variables.Select(v => new XElement("Variable", new XAttribute("Name", v.Key), v.Value))));
 
             return element;
         }
@@ -135,8 +135,8 @@ namespace WorkflowServiceStandIn
 
         public BELMEVELOutput GetWorkflowsOperations(string Instance, string CompanyCode)
         {
-            XElement workflows = new XElement("Workflows", Select(Instance, CompanyCode, null).GroupBy(i => i.WorkflowName).Select(w => new XElement("Workflow", new XAttribute("Name", w.Key),
-                w.SelectMany(i => i.Tracking).Select(r => (string)r.Attribute("Operation")).Distinct().Select(o => new XElement("Operation", o)))));
+            XElement workflows = new XElement("Workflows", Select(Instance, CompanyCode, null).Select(i => i.WorkflowName).Distinct().Select(w => new XElement("Workflow", new XAttribute("Name", w),
+                Records(Instance, CompanyCode, w).Select(r => (string)r.Attribute("Operation")).Distinct().Select(o => new XElement("Operation", o)))));
             return new BELMEVELOutput { Message = workflows.ToString() };
         }
 
