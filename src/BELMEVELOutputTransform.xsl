@@ -1,5 +1,5 @@
 <?xml version="1.0" encoding="UTF-8"?>
-<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:g="http://xsd.belmevel.com/GarviRio">
+<xsl:stylesheet version="1.0" xmlns:xsl="http://www.w3.org/1999/XSL/Transform" xmlns:g="http://xsd.belmevel.com/GarviRio" exclude-result-prefixes="g">
   <xsl:output method="html" />
   <xsl:template match="/*">
     <html>
