@@ -29,11 +29,10 @@ namespace GarviRio.Tests
             return new BELMEVELWorkflowServiceConnection(Address, WorkflowSoapBinding.BasicHttp, "Default");
         }
 
-        private static string Send(BELMEVELWorkflowServiceConnection Connection, string CompanyCode, string OperationName, string KeyId, Dictionary<string, string> Parameters)
+        private static void Send(BELMEVELWorkflowServiceConnection Connection, string CompanyCode, string OperationName, string KeyId, Dictionary<string, string> Parameters)
         {
             BELMEVELOutput reply = Connection.SendMessage(CompanyCode, "Orders", OperationName, KeyId, "admin", "enet-1", Parameters, "OrdersContract", false);
             Assert.False(reply.IsError, reply.Message);
-            return reply.Message;
         }
 
         [Theory]
