@@ -341,7 +341,7 @@ namespace GarviRio
 
         public override object ConvertFrom(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture, object Value)
         {
-            Culture.ClearCachedData();
+            Culture?.ClearCachedData();
 
             if (Value is string)
                 return (BELMEVELOutput)SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELOutput));
@@ -352,7 +352,7 @@ namespace GarviRio
         public override object ConvertTo(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture,
             object Value, Type DestinationType)
         {
-            Culture.ClearCachedData();
+            Culture?.ClearCachedData();
 
             if (DestinationType == typeof(string))
             {
@@ -378,7 +378,7 @@ namespace GarviRio
 
         public override object ConvertFrom(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture, object Value)
         {
-            Culture.ClearCachedData();
+            Culture?.ClearCachedData();
 
             if (Value is string)
                 return (BELMEVELListOutput)SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELListOutput));
@@ -389,7 +389,7 @@ namespace GarviRio
         public override object ConvertTo(ITypeDescriptorContext Context, System.Globalization.CultureInfo Culture,
             object Value, Type DestinationType)
         {
-            Culture.ClearCachedData();
+            Culture?.ClearCachedData();
 
             if (DestinationType == typeof(string))
             {

@@ -44,7 +44,8 @@ namespace GarviRio.Tests
         {
             BELMEVELOutput output = new BELMEVELOutput { Message = "a < b & c", IsError = true };
             TypeConverter converter = TypeDescriptor.GetConverter(typeof(BELMEVELOutput));
-            BELMEVELOutput back = (BELMEVELOutput)converter.ConvertFromInvariantString(converter.ConvertToInvariantString(output));
+            // The culture-less overloads pass a null culture.
+            BELMEVELOutput back = (BELMEVELOutput)converter.ConvertFromString(converter.ConvertToString(null, null, output));
             Assert.Equal(output.Message, back.Message);
             Assert.True(back.IsError);
 
@@ -52,7 +53,7 @@ namespace GarviRio.Tests
             list.ListOutput.Add("one");
             list.ListOutput.Add("two");
             converter = TypeDescriptor.GetConverter(typeof(BELMEVELListOutput));
-            BELMEVELListOutput listBack = (BELMEVELListOutput)converter.ConvertFromInvariantString(converter.ConvertToInvariantString(list));
+            BELMEVELListOutput listBack = (BELMEVELListOutput)converter.ConvertFromString(converter.ConvertToString(null, null, list));
             Assert.Equal("list", listBack.Message);
             Assert.False(listBack.IsError);
             Assert.Equal(new[] { "one", "two" }, listBack.ListOutput);
