@@ -95,7 +95,7 @@ namespace GarviRio
             try
             {
                 BinaryFormatter binaryFormatter = new BinaryFormatter();
-                f = File.OpenWrite(FilePath);
+                f = File.Create(FilePath);
                 binaryFormatter.Serialize(f, tempDictionary);
             }
             catch (Exception ex)
