@@ -532,10 +532,12 @@ namespace GarviRio
         {
             try
             {
-                StreamReader sr = new StreamReader(streamIn);
-                String strResult = sr.ReadToEnd();
+                using (StreamReader sr = new StreamReader(streamIn))
+                {
+                    String strResult = sr.ReadToEnd();
 
-                return strResult;
+                    return strResult;
+                }
             }
             catch (Exception ex)
             {
