@@ -431,39 +431,39 @@ namespace GarviRio
                     case WorkflowSoapBinding.BasicHttp:
                         selectedBinding = new BasicHttpBinding();
                         ((BasicHttpBinding)selectedBinding).Security.Mode = BasicHttpSecurityMode.None;
-                        ((BasicHttpBinding)selectedBinding).MaxReceivedMessageSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).MaxBufferSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).MaxBufferPoolSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = 2147483647;
+                        ((BasicHttpBinding)selectedBinding).MaxReceivedMessageSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).MaxBufferSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).MaxBufferPoolSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                         ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxDepth = 1000;
                         break;
 
                     case WorkflowSoapBinding.WSHttp:
                         selectedBinding = new WSHttpBinding();
                         ((WSHttpBinding)selectedBinding).Security.Mode = SecurityMode.None;
-                        ((WSHttpBinding)selectedBinding).MaxReceivedMessageSize = 2147483647;
-                        ((WSHttpBinding)selectedBinding).MaxBufferPoolSize = 2147483647;
-                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = 2147483647;
-                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = 2147483647;
-                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = 2147483647;
-                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = 2147483647;
+                        ((WSHttpBinding)selectedBinding).MaxReceivedMessageSize = int.MaxValue;
+                        ((WSHttpBinding)selectedBinding).MaxBufferPoolSize = int.MaxValue;
+                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = int.MaxValue;
+                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+                        ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                         ((WSHttpBinding)selectedBinding).ReaderQuotas.MaxDepth = 1000;
                         break;
 
                     case WorkflowSoapBinding.NetTcp:
                         selectedBinding = new NetTcpBinding();
                         ((NetTcpBinding)selectedBinding).Security.Mode = SecurityMode.None;
-                        ((NetTcpBinding)selectedBinding).MaxReceivedMessageSize = 2147483647;
-                        ((NetTcpBinding)selectedBinding).MaxBufferSize = 2147483647;
-                        ((NetTcpBinding)selectedBinding).MaxBufferPoolSize = 2147483647;
+                        ((NetTcpBinding)selectedBinding).MaxReceivedMessageSize = int.MaxValue;
+                        ((NetTcpBinding)selectedBinding).MaxBufferSize = int.MaxValue;
+                        ((NetTcpBinding)selectedBinding).MaxBufferPoolSize = int.MaxValue;
                         ((NetTcpBinding)selectedBinding).MaxConnections = 400000;
-                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = 2147483647;
-                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = 2147483647;
-                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = 2147483647;
-                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = 2147483647;
+                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = int.MaxValue;
+                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+                        ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                         ((NetTcpBinding)selectedBinding).ReaderQuotas.MaxDepth = 1000;
                         ((NetTcpBinding)selectedBinding).ListenBacklog = 400000;
                         break;
@@ -471,27 +471,27 @@ namespace GarviRio
                     case WorkflowSoapBinding.NetNamedPipe:
                         selectedBinding = new NetNamedPipeBinding();
                         ((NetNamedPipeBinding)selectedBinding).Security.Mode = NetNamedPipeSecurityMode.None;
-                        ((NetNamedPipeBinding)selectedBinding).MaxReceivedMessageSize = 2147483647;
-                        ((NetNamedPipeBinding)selectedBinding).MaxBufferSize = 2147483647;
-                        ((NetNamedPipeBinding)selectedBinding).MaxBufferPoolSize = 2147483647;
+                        ((NetNamedPipeBinding)selectedBinding).MaxReceivedMessageSize = int.MaxValue;
+                        ((NetNamedPipeBinding)selectedBinding).MaxBufferSize = int.MaxValue;
+                        ((NetNamedPipeBinding)selectedBinding).MaxBufferPoolSize = int.MaxValue;
                         ((NetNamedPipeBinding)selectedBinding).MaxConnections = 10000;
-                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = 2147483647;
-                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxArrayLength = 2147483647;
-                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = 2147483647;
-                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = 2147483647;
+                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxArrayLength = int.MaxValue;
+                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+                        ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                         ((NetNamedPipeBinding)selectedBinding).ReaderQuotas.MaxDepth = 1000;
                         break;
 
                     default:
                         selectedBinding = new BasicHttpBinding();
                         ((BasicHttpBinding)selectedBinding).Security.Mode = BasicHttpSecurityMode.None;
-                        ((BasicHttpBinding)selectedBinding).MaxReceivedMessageSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).MaxBufferSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).MaxBufferPoolSize = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = 2147483647;
-                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = 2147483647;
+                        ((BasicHttpBinding)selectedBinding).MaxReceivedMessageSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).MaxBufferSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).MaxBufferPoolSize = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxStringContentLength = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxArrayLength = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxBytesPerRead = int.MaxValue;
+                        ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxNameTableCharCount = int.MaxValue;
                         ((BasicHttpBinding)selectedBinding).ReaderQuotas.MaxDepth = 1000;
                         break;
                 }
