@@ -226,9 +226,7 @@ namespace GarviRio
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
                 Byte[] byteArray = encoding.GetBytes(tempXML);
                 sb = null;
-                Stream stream = new MemoryStream(byteArray);
-
-                return stream;
+                return new MemoryStream(byteArray);
             }
             catch (Exception ex)
             {
@@ -296,9 +294,7 @@ namespace GarviRio
                 tempXML = tempXML.Insert(tempXML.IndexOf(dcNamespace) + dcNamespace.Length, string.Format(" BaseAddress=\"{0}\"", baseAddress));
                 Encoding encoding = Encoding.GetEncoding("UTF-8");
                 Byte[] byteArray = encoding.GetBytes(tempXML);
-                Stream stream = new MemoryStream(byteArray);
-
-                return stream;
+                return new MemoryStream(byteArray);
             }
             catch (Exception ex)
             {
@@ -344,7 +340,7 @@ namespace GarviRio
             Culture?.ClearCachedData();
 
             if (Value is string)
-                return (BELMEVELOutput)SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELOutput));
+                return SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELOutput));
 
             return base.ConvertFrom(Context, Culture, Value);
         }
@@ -381,7 +377,7 @@ namespace GarviRio
             Culture?.ClearCachedData();
 
             if (Value is string)
-                return (BELMEVELListOutput)SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELListOutput));
+                return SerializationHelper.Deserialize(Value.ToString(), typeof(BELMEVELListOutput));
 
             return base.ConvertFrom(Context, Culture, Value);
         }
@@ -534,9 +530,7 @@ namespace GarviRio
             {
                 using (StreamReader sr = new StreamReader(streamIn))
                 {
-                    String strResult = sr.ReadToEnd();
-
-                    return strResult;
+                    return sr.ReadToEnd();
                 }
             }
             catch (Exception ex)
@@ -606,11 +600,8 @@ namespace GarviRio
                 }
                 Variables.Append("</Variables>");
 
-                BELMEVELOutput result;
                 OpenChannel();
-                result = ClientChannel.SendMessage(ServerInstance, WorkflowName, OperationName, Variables.ToString(), CompanyCode, ContractName, WaitReply.ToString());
-                
-                return result;
+                return ClientChannel.SendMessage(ServerInstance, WorkflowName, OperationName, Variables.ToString(), CompanyCode, ContractName, WaitReply.ToString());
             }
             catch (Exception ex)
             {
